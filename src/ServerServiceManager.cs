@@ -19,6 +19,8 @@ namespace VelroZa
         }
     }
 
+    public delegate void ValueChangedEventHandler<T>(object sender, ValueChangedEventArgs<T> e);
+
     public class ServerServiceManager : DependencyObject
     {
         private const String IXNORIX_SVC_NAME = "ObrozaServerIXNORIX";

@@ -18,6 +18,8 @@ namespace VelroZa
     using System.Windows.Media.Animation;
     using System.Windows.Forms;
 
+    public enum EBandwidthUnits { Bps, KBps, MBps, GBps }
+
     public struct TDataVolume
     {
         /// <summary>
