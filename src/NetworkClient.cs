@@ -90,10 +90,11 @@ namespace VelroZa
                     continue;
                 }
 
-                m_Writer = new BinaryWriter(lClient.GetStream());
+                NetworkStream lStream = lClient.GetStream();
+                m_Writer = new BinaryWriter(lStream);
                 m_Client = lClient;
 
-                Thread lReaderThread = new Thread(() => Read(lClient));
+                Thread lReaderThread = new Thread(() => Read(lClient, new BinaryReader(lStream)));
                 lReaderThread.IsBackground = true;
                 lReaderThread.Start();
 
@@ -159,31 +160,29 @@ namespace VelroZa
         /// The reader thread of one connection. Values are read here; the events, and each
         /// CServerSettings, are made on the dispatcher's thread.
         /// </summary>
-        private void Read(TcpClient aClient)
+        private void Read(TcpClient aClient, BinaryReader aReader)
         {
             try
             {
-                BinaryReader lReader = new BinaryReader(aClient.GetStream());
-
                 while (true)
                 {
-                    switch ((EMessageType)lReader.ReadByte())
+                    switch ((EMessageType)aReader.ReadByte())
                     {
                         case EMessageType.Settings:
                             List<ushort> lPorts = new List<ushort>();
-                            for (int i = lReader.ReadInt32(); i > 0; --i)
-                                lPorts.Add(lReader.ReadUInt16());
-                            int lSelectedPortIdx = lReader.ReadInt32();
-                            int lDefaultPortIdx = lReader.ReadInt32();
-                            string lStationName = lReader.ReadString();
+                            for (int i = aReader.ReadInt32(); i > 0; --i)
+                                lPorts.Add(aReader.ReadUInt16());
+                            int lSelectedPortIdx = aReader.ReadInt32();
+                            int lDefaultPortIdx = aReader.ReadInt32();
+                            string lStationName = aReader.ReadString();
                             List<string> lStreamSources = new List<string>();
-                            for (int i = lReader.ReadInt32(); i > 0; --i)
-                                lStreamSources.Add(lReader.ReadString());
-                            int lSelectedStreamSourceIdx = lReader.ReadInt32();
-                            bool lUACEnabled = lReader.ReadBoolean();
+                            for (int i = aReader.ReadInt32(); i > 0; --i)
+                                lStreamSources.Add(aReader.ReadString());
+                            int lSelectedStreamSourceIdx = aReader.ReadInt32();
+                            bool lUACEnabled = aReader.ReadBoolean();
                             List<CUserDesc> lUsers = new List<CUserDesc>();
-                            for (int i = lReader.ReadInt32(); i > 0; --i)
-                                lUsers.Add(new CUserDesc(lReader.ReadByte(), lReader.ReadUInt32(), lReader.ReadString()));
+                            for (int i = aReader.ReadInt32(); i > 0; --i)
+                                lUsers.Add(new CUserDesc(aReader.ReadByte(), aReader.ReadUInt32(), aReader.ReadString()));
 
                             Raise(() =>
                             {
@@ -197,13 +196,13 @@ namespace VelroZa
                             break;
 
                         case EMessageType.LogEntry:
-                            TLogEntry lEntry = new TLogEntry(lReader.ReadUInt32(), lReader.ReadUInt32(), lReader.ReadString(), lReader.ReadString(), lReader.ReadInt32());
+                            TLogEntry lEntry = new TLogEntry(aReader.ReadUInt32(), aReader.ReadUInt32(), aReader.ReadString(), aReader.ReadString(), aReader.ReadInt32());
                             Raise(() => { if (LogEntryReceived != null) LogEntryReceived(lEntry); });
                             break;
 
                         case EMessageType.BandwidthInfo:
-                            TServerInfo lInfo = new TServerInfo(lReader.ReadUInt32(), lReader.ReadUInt32(), lReader.ReadUInt32(), lReader.ReadUInt32(),
-                                lReader.ReadUInt32(), lReader.ReadUInt32(), lReader.ReadUInt32(), lReader.ReadUInt32(), lReader.ReadUInt64());
+                            TServerInfo lInfo = new TServerInfo(aReader.ReadUInt32(), aReader.ReadUInt32(), aReader.ReadUInt32(), aReader.ReadUInt32(),
+                                aReader.ReadUInt32(), aReader.ReadUInt32(), aReader.ReadUInt32(), aReader.ReadUInt32(), aReader.ReadUInt64());
                             Raise(() => { if (BandwidthInfoReceived != null) BandwidthInfoReceived(lInfo); });
                             break;
 

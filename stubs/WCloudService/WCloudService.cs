@@ -103,9 +103,10 @@ namespace WCloud
                 while (true)
                 {
                     TcpClient lClient = m_Listener.AcceptTcpClient();
+                    BinaryReader lReader = new BinaryReader(new CountingStream(lClient.GetStream(), aCount => Interlocked.Add(ref m_BytesRecv, aCount)));
                     lock (m_Clients)
                         m_Clients.Add(lClient);
-                    new Thread(() => Serve(lClient)) { IsBackground = true }.Start();
+                    new Thread(() => Serve(lClient, lReader)) { IsBackground = true }.Start();
                     Log("Client connected.");
                 }
             }
@@ -114,21 +115,20 @@ namespace WCloud
             catch (ObjectDisposedException) { }
         }
 
-        private void Serve(TcpClient aClient)
+        private void Serve(TcpClient aClient, BinaryReader aReader)
         {
             try
             {
-                BinaryReader lReader = new BinaryReader(new CountingStream(aClient.GetStream(), aCount => Interlocked.Add(ref m_BytesRecv, aCount)));
                 while (true)
                 {
-                    switch ((EMessageType)lReader.ReadByte())
+                    switch ((EMessageType)aReader.ReadByte())
                     {
                         case EMessageType.GetSettings:
                             Send(aClient, Message(EMessageType.Settings, WriteSettings));
                             break;
 
                         case EMessageType.SetSettings:
-                            ReadSettings(lReader);
+                            ReadSettings(aReader);
                             Send(aClient, Message(EMessageType.SetSettingsACK, aWriter => { }));
                             Log("Settings saved.");
                             break;
