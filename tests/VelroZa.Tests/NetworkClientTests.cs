@@ -40,10 +40,10 @@ namespace VelroZa.Tests
             m_Service.StartServer();
         }
 
-        private static bool PumpUntil(Func<bool> aCondition)
+        private static bool PumpUntil(Func<bool> aCondition, double aSeconds = 10)
         {
             DispatcherFrame lFrame = new DispatcherFrame();
-            DateTime lDeadline = DateTime.Now.AddSeconds(10);
+            DateTime lDeadline = DateTime.Now.AddSeconds(aSeconds);
             DispatcherTimer lTimer = new DispatcherTimer();
             lTimer.Interval = TimeSpan.FromMilliseconds(10);
             lTimer.Tick += (o, e) => { if (aCondition() || DateTime.Now > lDeadline) lFrame.Continue = false; };
@@ -149,8 +149,20 @@ namespace VelroZa.Tests
 
             Assert.True(PumpUntil(() => lDisconnects > 0));
             Assert.False(m_Client.IsConnected);
+        }
+
+        [Fact]
+        public void DisconnectRaisesDisconnectedOnce()
+        {
+            StartService();
+            int lDisconnects = 0;
+            m_Client.Disconnected += (o, e) => ++lDisconnects;
+            Assert.True(m_Client.Connect());
+
             m_Client.Disconnect();
-            PumpUntil(() => lDisconnects > 1);
+
+            Assert.False(m_Client.IsConnected);
+            PumpUntil(() => lDisconnects > 1, 1);
             Assert.Equal(1, lDisconnects);
         }
     }
