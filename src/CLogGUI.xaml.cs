@@ -7,6 +7,7 @@ namespace VelroZa
 		public CLogGUI()
 		{
 			InitializeComponent();
+			m_LogListView.ItemsSource = Program.LogEntries;
 		}
 
 		/// <summary>
