@@ -208,15 +208,16 @@ namespace VelroZa
 
                         default:
                             // The rest of the stream cannot be followed after an unknown type.
-                            Close(aClient);
                             return;
                     }
                 }
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
-
-            Close(aClient);
+            finally
+            {
+                Close(aClient);
+            }
         }
 
         /// <summary>
