@@ -185,6 +185,7 @@ namespace VelroZa
             // Replaces local settings and the baseline outright, so unsaved local edits are
             // discarded. The grid starts disabled in the markup until the first settings arrive.
             Settings = aSettings;
+            ((ValidUserNameRule)Resources["m_UserValidator"]).UserList = UserCollection;
             mServerSettingsGrid.IsEnabled = true;
         }
         private void OnSetSettingsACK()

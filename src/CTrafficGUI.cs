@@ -30,6 +30,8 @@ namespace VelroZa
 				double[] lNewValues = lDataValues.Select(aValue => aValue * lScaleFactor).ToArray();
 				mGraph.SetDataSerieVisibleValues(lInfo, lNewValues);
 			}
+			m_OutputRate *= lScaleFactor;
+			m_InputRate *= lScaleFactor;
 
 			ResetServerInfoLabels();
 		}
@@ -193,6 +195,7 @@ namespace VelroZa
 				m_InputRate = 0;
 				m_LastBandwithInfo = aInfo;
 				m_FirstBWInfo = true;
+				m_LastBandwidthInfoDate = DateTime.Now;
 			}
 			else
 			{
@@ -218,9 +221,9 @@ namespace VelroZa
 					ResetServerInfoLabels();
 					AdjustGraphScale();
 					m_FirstBWInfo = false;
+					m_LastBandwidthInfoDate = DateTime.Now;
 				}
 			}
-			m_LastBandwidthInfoDate = DateTime.Now;
 		}
 
 		/// <summary>

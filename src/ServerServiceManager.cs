@@ -110,7 +110,10 @@ namespace VelroZa
                 {
                     m_SvcCtrl.Start();
                 }
-                catch { }
+                catch (Exception lExc)
+                {
+                    MessageBox.Show(lExc.Message, "Error accesing W-Cloud service", MessageBoxButton.OK, MessageBoxImage.Hand);
+                }
             }
         }
 
@@ -126,7 +129,10 @@ namespace VelroZa
 
                     Refresh();
                 }
-                catch { }
+                catch (Exception lExc)
+                {
+                    MessageBox.Show(lExc.Message, "Error accesing W-Cloud service", MessageBoxButton.OK, MessageBoxImage.Hand);
+                }
             }
         }
 
@@ -136,8 +142,13 @@ namespace VelroZa
 
             StopService();
 
-            // Blocks the caller for up to 2000 ms while the stop completes.
-            m_SvcCtrl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(2000));
+            // Blocks the caller for up to 2000 ms while the stop completes. If it takes longer,
+            // StartService finds the service still stopping and reports that.
+            try
+            {
+                m_SvcCtrl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(2000));
+            }
+            catch (System.ServiceProcess.TimeoutException) { }
 
             StartService();
         }

@@ -295,7 +295,7 @@ namespace VelroZa
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (int)(((GigaBytes * 1000 + MegaBytes) * 1000 + KiloBytes) * 1000 + Bytes);
         }
 
         public double GetTotal(EBandwidthUnits aUnit)

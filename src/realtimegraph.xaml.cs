@@ -52,7 +52,8 @@ namespace VelroZa
                 new PropertyMetadata(1.0));
 
         public static readonly DependencyProperty DataSeriesProperty =
-            DependencyProperty.Register("DataSeries", typeof(ObservableCollection<DataSerieInfo>), typeof(RealTimeGraph));
+            DependencyProperty.Register("DataSeries", typeof(ObservableCollection<DataSerieInfo>), typeof(RealTimeGraph),
+                new PropertyMetadata(null, OnDataSeriesChanged));
 
         public static readonly DependencyProperty BackgroundBrushProperty =
             DependencyProperty.Register("BackgroundBrush", typeof(Brush), typeof(RealTimeGraph),
@@ -143,13 +144,16 @@ namespace VelroZa
 
             VerticalLabels.CollectionChanged += OnVerticalLabelCollectionChanged;
             HorizontalLabels.CollectionChanged += OnHorizontalLabelCollectionChanged;
-            DataSeries.CollectionChanged += OnDataSeriesCollectionChanged;
 
             // Uses the property's default of 20 ms until TimeStepInterval is set.
             mTimer.Interval = TimeSpan.FromMilliseconds(TimeStepInterval);
             // The timer scrolls the chart even when no data arrives.
             mTimer.Tick += (object o, EventArgs e) => { Update(); };
             mTimer.Start();
+            // Stopped while the control is out of the visual tree, so a closed window's timer
+            // neither ticks nor keeps the control alive.
+            Loaded += (object o, RoutedEventArgs e) => { mTimer.Start(); };
+            Unloaded += (object o, RoutedEventArgs e) => { mTimer.Stop(); };
         }
 
         public double HorizontalMin
@@ -1129,13 +1133,10 @@ namespace VelroZa
 
         private void ResetHLines()
         {
-            // Remove all drawn lines
-            if (BackgroundGridEnabled)
+            // Remove all drawn lines, also when the grid has just been disabled
+            foreach (Line line in mBackgroundGridHLines)
             {
-                foreach (Line line in mBackgroundGridHLines)
-                {
-                    mMainCanvas.Children.Remove(line);
-                }
+                mMainCanvas.Children.Remove(line);
             }
 
             // Empty the list
@@ -1194,7 +1195,7 @@ namespace VelroZa
             int i = 0;
             foreach (Line line in mBackgroundGridHLines)
             {
-                double y = GraphY2PixelY(i * BackgroundGridVerticalStep);
+                double y = GraphY2PixelY(VerticalMin + i * BackgroundGridVerticalStep);
                 line.Y1 = y;
                 line.Y2 = y;
                 ++i;
@@ -1203,13 +1204,10 @@ namespace VelroZa
 
         private void ResetVLines()
         {
-            // Remove all drawn lines
-            if (BackgroundGridEnabled)
+            // Remove all drawn lines, also when the grid has just been disabled
+            foreach (Line line in mBackgroundGridVLines)
             {
-                foreach (Line line in mBackgroundGridVLines)
-                {
-                    mMainCanvas.Children.Remove(line);
-                }
+                mMainCanvas.Children.Remove(line);
             }
 
             // Empty the list
@@ -1296,10 +1294,10 @@ namespace VelroZa
 
         private double GraphY2PixelY(double aGraphY)
         {
-            // Canvas y grows downward, so the value is flipped. With height 200 and VerticalSize
-            // 100, the value 25 maps to 200 * (1 - 0.25) = 150, and the value 0 maps to the bottom
-            // edge. The value is divided by VerticalSize and not offset by VerticalMin.
-            return (mMainCanvas.ActualHeight) * (1 - aGraphY / VerticalSize);
+            // Canvas y grows downward, so the value is flipped. With height 200, VerticalMin 10 and
+            // VerticalSize 100, the value 35 maps to 200 * (1 - 0.25) = 150, and the value 10 maps
+            // to the bottom edge.
+            return (mMainCanvas.ActualHeight) * (1 - (aGraphY - VerticalMin) / VerticalSize);
         }
 
         private double PixelX2GraphX(double aPixelX)
@@ -1309,9 +1307,9 @@ namespace VelroZa
 
         private double PixelY2GraphY(double aPixelY)
         {
-            // Inverse of GraphY2PixelY: with height 200 and VerticalSize 100, pixel 150 maps back
-            // to 25.
-            return VerticalSize * (1 - aPixelY / (mMainCanvas.ActualHeight));
+            // Inverse of GraphY2PixelY: with height 200, VerticalMin 10 and VerticalSize 100, pixel
+            // 150 maps back to 35.
+            return VerticalSize * (1 - aPixelY / (mMainCanvas.ActualHeight)) + VerticalMin;
         }
 
         private void mMainCanvas_SizeChanged(object sender, SizeChangedEventArgs e)

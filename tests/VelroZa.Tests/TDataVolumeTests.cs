@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Xunit;
 
 namespace VelroZa.Tests
@@ -36,6 +37,15 @@ namespace VelroZa.Tests
             Assert.True(lSmall <= lLarge && lLarge >= lSmall);
             Assert.True(lSmall <= new TDataVolume(999, 999, 0, 0));
             Assert.True(lSmall != lLarge);
+        }
+
+        [Fact]
+        public void EqualVolumesAreFoundAsHashKeys()
+        {
+            HashSet<TDataVolume> lVolumes = new HashSet<TDataVolume> { new TDataVolume(1500, 2, 0, 0) };
+
+            Assert.Contains(new TDataVolume(500, 3, 0, 0), lVolumes);
+            Assert.DoesNotContain(new TDataVolume(500, 2, 0, 0), lVolumes);
         }
 
         [Fact]
