@@ -35,6 +35,11 @@ namespace WCloud
 
         private List<TcpClient> m_Clients = new List<TcpClient>();
 
+        /// <summary>
+        /// Set under m_Clients' lock, so a client accepted while the server stops is closed too.
+        /// </summary>
+        private bool m_Stopped;
+
         private long m_BytesSent;
 
         private long m_BytesRecv;
@@ -78,6 +83,7 @@ namespace WCloud
             ushort lPort = lSettings["Port"].Select(ushort.Parse).ElementAt(int.Parse(lSettings["SelectedPortIndex"].First()));
 
             m_Uptime = Stopwatch.StartNew();
+            m_Stopped = false;
             m_Listener = new TcpListener(IPAddress.Loopback, lPort);
             m_Listener.Start();
             new Thread(Accept) { IsBackground = true }.Start();
@@ -91,6 +97,7 @@ namespace WCloud
             m_Listener.Stop();
             lock (m_Clients)
             {
+                m_Stopped = true;
                 foreach (TcpClient lClient in m_Clients)
                     lClient.Close();
             }
@@ -105,7 +112,11 @@ namespace WCloud
                     TcpClient lClient = m_Listener.AcceptTcpClient();
                     BinaryReader lReader = new BinaryReader(new CountingStream(lClient.GetStream(), aCount => Interlocked.Add(ref m_BytesRecv, aCount)));
                     lock (m_Clients)
+                    {
                         m_Clients.Add(lClient);
+                        if (m_Stopped)
+                            lClient.Close();
+                    }
                     new Thread(() => Serve(lClient, lReader)) { IsBackground = true }.Start();
                     Log("Client connected.");
                 }
@@ -113,6 +124,7 @@ namespace WCloud
             // The listener was stopped.
             catch (SocketException) { }
             catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
         }
 
         private void Serve(TcpClient aClient, BinaryReader aReader)
