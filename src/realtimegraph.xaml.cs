@@ -217,9 +217,9 @@ namespace VelroZa
         private static object CoerceHorizontalMax(DependencyObject d, object value)
         {
             RealTimeGraph graph = (RealTimeGraph)d;
-            double min = (double)value;
+            double max = (double)value;
             // Max is clamped to the current Min. With Min 0, setting Max to -5 stores 0.
-            if (min < graph.HorizontalMin)
+            if (max < graph.HorizontalMin)
             {
                 return graph.HorizontalMin;
             }
@@ -288,9 +288,9 @@ namespace VelroZa
         private static object CoerceVerticalMax(DependencyObject d, object value)
         {
             RealTimeGraph graph = (RealTimeGraph)d;
-            double min = (double)value;
+            double max = (double)value;
             // VerticalMax is clamped to the current VerticalMin.
-            if (min < graph.VerticalMin)
+            if (max < graph.VerticalMin)
             {
                 return graph.VerticalMin;
             }
@@ -933,18 +933,18 @@ namespace VelroZa
             }
 
             // Control the data series
-            foreach (DataSerieImp serieMap in mDataSerieMap.Values)
+            foreach (DataSerieImp serieImp in mDataSerieMap.Values)
             {
                 // Remove the points that went out the chart
-                while (serieMap.Line.Points.Count > 1)
+                while (serieImp.Line.Points.Count > 1)
                 {
-                    Point pt1 = serieMap.Line.Points[0];
+                    Point pt1 = serieImp.Line.Points[0];
                     if (pt1.X < 0)
                     {
-                        if(serieMap.Line.Points[1].X < 0)
+                        if(serieImp.Line.Points[1].X < 0)
                         {
-                            serieMap.Line.Points.RemoveAt(0);
-                            serieMap.Values.RemoveAt(0);
+                            serieImp.Line.Points.RemoveAt(0);
+                            serieImp.Values.RemoveAt(0);
                             continue;
                         }
                     }
@@ -952,11 +952,11 @@ namespace VelroZa
                 }
 
                 // Update the position of the remaining points
-                for (int i = 0; i < serieMap.Line.Points.Count; ++i)
+                for (int i = 0; i < serieImp.Line.Points.Count; ++i)
                 {
-                    Point pt = serieMap.Line.Points[i];
+                    Point pt = serieImp.Line.Points[i];
                     // Point is a struct, so a new value replaces the old one.
-                    serieMap.Line.Points[i] = new Point(pt.X - aXStep, pt.Y);
+                    serieImp.Line.Points[i] = new Point(pt.X - aXStep, pt.Y);
                 }
             }
 
@@ -979,20 +979,20 @@ namespace VelroZa
 
             // Every point is recomputed from its averaged value. This relies on Points and Values
             // having the same length.
-            foreach (DataSerieImp serieMap in mDataSerieMap.Values)
+            foreach (DataSerieImp serieImp in mDataSerieMap.Values)
             {
-                for (int i = 0; i < serieMap.Values.Count; ++i)
+                for (int i = 0; i < serieImp.Values.Count; ++i)
                 {
-                    Point p = serieMap.Line.Points[i];
+                    Point p = serieImp.Line.Points[i];
 
                     double newY;
-                    if (!GetAveragedValue(serieMap, i, out newY))
+                    if (!GetAveragedValue(serieImp, i, out newY))
                     {
-                        newY = serieMap.Values[i];
+                        newY = serieImp.Values[i];
                     }
 
                     p.Y = GraphY2PixelY(newY);
-                    serieMap.Line.Points[i] = p;
+                    serieImp.Line.Points[i] = p;
                 }
             }
         }
@@ -1071,34 +1071,34 @@ namespace VelroZa
             Polyline serieLine = new Polyline();
             List<double> values = new List<double>();
 
-            // These three arrays are parallel: entry i binds property tempProperties[i] on element
-            // tempChangeUs[i] to the series member named tempProperties2[i]. The first ten entries
+            // These three arrays are parallel: entry i binds property targetProperties[i] on
+            // element targets[i] to the series member named sourcePaths[i]. The first ten entries
             // style the polyline. The last two bind the tooltip content to LegendDescription and
             // the legend text to LegendName. A new binding must be added at the same index in all
             // three arrays.
-            FrameworkElement[] tempChangeUs = { serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, toolTip, serieText };
-            DependencyProperty[] tempProperties = { 
+            FrameworkElement[] targets = { serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, serieLine, toolTip, serieText };
+            DependencyProperty[] targetProperties = { 
                                                     Shape.StrokeProperty, Shape.StrokeDashArrayProperty, Shape.StrokeDashCapProperty, Shape.StrokeDashOffsetProperty,
                                                     Shape.StrokeEndLineCapProperty, Shape.StrokeLineJoinProperty, Shape.StrokeMiterLimitProperty, Shape.StrokeStartLineCapProperty,
                                                     Shape.StrokeThicknessProperty, UIElement.SnapsToDevicePixelsProperty, ContentControl.ContentProperty, TextBlock.TextProperty
                                                   };
-            string[] tempProperties2 = { 
+            string[] sourcePaths = { 
                                          "Stroke", "StrokeDashArray", "StrokeDashCap", "StrokeDashOffset", "StrokeEndLineCap", "StrokeLineJoin", "StrokeMiterLimit", "StrokeStartLineCap",
                                          "StrokeThickness", "SnapsToDevicePixels", "LegendDescription", "LegendName"
                                        };
-            for (int i = 0; i < tempProperties.Length; ++i)
+            for (int i = 0; i < targetProperties.Length; ++i)
             {
-                var temp = new Binding();
-                temp.Source = aDataSerie;
-                temp.Path = new PropertyPath(tempProperties2[i]);
-                temp.Mode = BindingMode.OneWay;
-                tempChangeUs[i].SetBinding(tempProperties[i], temp);
+                var binding = new Binding();
+                binding.Source = aDataSerie;
+                binding.Path = new PropertyPath(sourcePaths[i]);
+                binding.Mode = BindingMode.OneWay;
+                targets[i].SetBinding(targetProperties[i], binding);
             }
 
-            DataSerieImp serieMap = new DataSerieImp(serieLine, values);
+            DataSerieImp serieImp = new DataSerieImp(serieLine, values);
 
             // Add to the DataSeriesMap
-            mDataSerieMap.Add(aDataSerie, serieMap);
+            mDataSerieMap.Add(aDataSerie, serieImp);
 
             // Add it to the Main Canvas
             mMainCanvas.Children.Add(serieLine);
@@ -1148,10 +1148,10 @@ namespace VelroZa
                 {
                     // One line per step including both ends, truncated. Range 100 with step 10
                     // gives 11 lines at 0, 10, ... 100. Step 30 gives (int)(1 + 3.33) = 4 lines.
-                    int nVLines = (int)(1 + VerticalSize / BackgroundGridVerticalStep);
+                    int nHLines = (int)(1 + VerticalSize / BackgroundGridVerticalStep);
 
                     // Create new lines
-                    for (int i = 0; i < nVLines; ++i)
+                    for (int i = 0; i < nHLines; ++i)
                     {
                         // Create the lines
                         Line line = new Line();
@@ -1159,16 +1159,16 @@ namespace VelroZa
                         // X2 follows the canvas ActualWidth, so horizontal lines span the full
                         // width after any resize without being rebuilt. The other three bindings
                         // take the style from this control.
-                        FrameworkElement[] tempChangeUs = { mMainCanvas, this, this, this };
-                        DependencyProperty[] tempProperties = { Line.X2Property , Shape.StrokeProperty, Shape.StrokeThicknessProperty, UIElement.SnapsToDevicePixelsProperty };
-                        string[] tempProperties2 = { "ActualWidth", "BackgroundGridHorizontalLinesStroke", "BackgroundGridHorizontalLinesThickness", "BackgroundGridHorizontalLinesSnapsToDevicePixels" };
-                        for (int j = 0; j < tempProperties.Length; ++j)
+                        FrameworkElement[] sources = { mMainCanvas, this, this, this };
+                        DependencyProperty[] targetProperties = { Line.X2Property , Shape.StrokeProperty, Shape.StrokeThicknessProperty, UIElement.SnapsToDevicePixelsProperty };
+                        string[] sourcePaths = { "ActualWidth", "BackgroundGridHorizontalLinesStroke", "BackgroundGridHorizontalLinesThickness", "BackgroundGridHorizontalLinesSnapsToDevicePixels" };
+                        for (int j = 0; j < targetProperties.Length; ++j)
                         {
-                            var temp = new Binding();
-                            temp.Source = tempChangeUs[j];
-                            temp.Path = new PropertyPath(tempProperties2[j]);
-                            temp.Mode = BindingMode.OneWay;
-                            line.SetBinding(tempProperties[j], temp);
+                            var binding = new Binding();
+                            binding.Source = sources[j];
+                            binding.Path = new PropertyPath(sourcePaths[j]);
+                            binding.Mode = BindingMode.OneWay;
+                            line.SetBinding(targetProperties[j], binding);
                         }
 
                         // Add the line to the mBackgroundGridHLines
@@ -1229,16 +1229,16 @@ namespace VelroZa
 
                         // Y2 follows the canvas ActualHeight, so vertical lines span the full
                         // height after any resize.
-                        FrameworkElement[] tempChangeUs = { mMainCanvas, this, this, this };
-                        DependencyProperty[] tempProperties = { Line.Y2Property, Shape.StrokeProperty, Shape.StrokeThicknessProperty, UIElement.SnapsToDevicePixelsProperty };
-                        string[] tempProperties2 = { "ActualHeight", "BackgroundGridVerticalLinesStroke", "BackgroundGridVerticalLinesThickness", "BackgroundGridVerticalLinesSnapsToDevicePixels" };
-                        for (int j = 0; j < tempProperties.Length; ++j)
+                        FrameworkElement[] sources = { mMainCanvas, this, this, this };
+                        DependencyProperty[] targetProperties = { Line.Y2Property, Shape.StrokeProperty, Shape.StrokeThicknessProperty, UIElement.SnapsToDevicePixelsProperty };
+                        string[] sourcePaths = { "ActualHeight", "BackgroundGridVerticalLinesStroke", "BackgroundGridVerticalLinesThickness", "BackgroundGridVerticalLinesSnapsToDevicePixels" };
+                        for (int j = 0; j < targetProperties.Length; ++j)
                         {
-                            var temp = new Binding();
-                            temp.Source = tempChangeUs[j];
-                            temp.Path = new PropertyPath(tempProperties2[j]);
-                            temp.Mode = BindingMode.OneWay;
-                            line.SetBinding(tempProperties[j], temp);
+                            var binding = new Binding();
+                            binding.Source = sources[j];
+                            binding.Path = new PropertyPath(sourcePaths[j]);
+                            binding.Mode = BindingMode.OneWay;
+                            line.SetBinding(targetProperties[j], binding);
                         }
 
                         // Add the line to the mBackgroundGridVLines
