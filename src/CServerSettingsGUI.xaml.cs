@@ -21,7 +21,7 @@ namespace VelroZa
         private static readonly Brush m_MouseOverBackground = new SolidColorBrush(Color.FromArgb(75, 240, 150, 150));
         private static readonly Brush m_MouseOverBorder = new SolidColorBrush(Color.FromArgb(240, 240, 30, 30));
         private static readonly Brush m_PressedBackground = new SolidColorBrush(Color.FromArgb(128, 240, 100, 100));
-        private static readonly Brush m_PressedBorder = new SolidColorBrush(Color.FromArgb(255, 255, 000, 00));
+        private static readonly Brush m_PressedBorder = new SolidColorBrush(Color.FromArgb(255, 255, 0, 0));
         private object m_MouseDownImg;
         private ObservableCollection<TextBox> m_TextBoxes;
         public CServerSettings Settings

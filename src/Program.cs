@@ -123,9 +123,7 @@ namespace VelroZa
 
 		private static void OnServiceStatusChanged(object sender, ValueChangedEventArgs<ServiceControllerStatus> e)
 		{
-			var newStatus = e.NewValue;
-
-			if (newStatus == ServiceControllerStatus.Running)
+			if (e.NewValue == ServiceControllerStatus.Running)
 			{
 				// Connect is attempted only when not already connected, so repeated Running
 				// notifications do not reconnect.

@@ -172,10 +172,9 @@ namespace VelroZa
       // the close.
       if (m_SettingsGUI.HasUnsavedSettings() && m_ConfirmClose)
       {
-        bool bCancelClose = MessageBox.Show(Program.SettingsWnd,
+        e.Cancel = MessageBox.Show(Program.SettingsWnd,
           "There are unsaved settings that will be lost if window is closed. Close anyway?",
           "Confirm close", MessageBoxButton.YesNo) == MessageBoxResult.No;
-        e.Cancel = bCancelClose;
       }
     }
 

@@ -368,14 +368,12 @@ namespace VelroZa
 
             if (GetTotalKB() < 1000.0)
             {
-                double lKB = GetTotalKB();
-                return lKB.ToString("F2") + " kB";
+                return GetTotalKB().ToString("F2") + " kB";
             }
 
             if (GetTotalMB() < 1000.0)
             {
-                double lMB = GetTotalMB();
-                return lMB.ToString("F2") + " MB";
+                return GetTotalMB().ToString("F2") + " MB";
             }
 
             return GetTotalGB().ToString("F2") + " GB";
