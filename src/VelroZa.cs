@@ -387,28 +387,28 @@ namespace VelroZa
         /// </summary>
         private static uint[] SplitTotal(double aTotal, EBandwidthUnits aTotalUnits)
         {
-            uint Bytes = 0;
-            uint KiloBytes = 0;
-            uint MegaBytes = 0;
-            uint GigaBytes = 0;
+            uint lBytes = 0;
+            uint lKiloBytes = 0;
+            uint lMegaBytes = 0;
+            uint lGigaBytes = 0;
 
             double lSplit;
             switch (aTotalUnits)
             {
                 case EBandwidthUnits.Bps:
                     lSplit = Math.Pow(1000.0, 3.0);
-                    GigaBytes = (uint)Math.Truncate(aTotal / lSplit);
+                    lGigaBytes = (uint)Math.Truncate(aTotal / lSplit);
                     aTotal %= lSplit;
 
                     lSplit = Math.Pow(1000.0, 2.0);
-                    MegaBytes = (uint)Math.Truncate(aTotal / lSplit);
+                    lMegaBytes = (uint)Math.Truncate(aTotal / lSplit);
                     aTotal %= lSplit;
 
                     lSplit = Math.Pow(1000.0, 1.0);
-                    KiloBytes = (uint)Math.Truncate(aTotal / lSplit);
+                    lKiloBytes = (uint)Math.Truncate(aTotal / lSplit);
                     aTotal %= lSplit;
 
-                    Bytes = (uint)Math.Truncate(aTotal);
+                    lBytes = (uint)Math.Truncate(aTotal);
                     break;
 
                 case EBandwidthUnits.KBps:
@@ -422,7 +422,7 @@ namespace VelroZa
             }
 
             // A unit not handled above returns all zeros.
-            return new uint[] { Bytes, KiloBytes, MegaBytes, GigaBytes };
+            return new uint[] { lBytes, lKiloBytes, lMegaBytes, lGigaBytes };
         }
     }
 
